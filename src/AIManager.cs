@@ -103,7 +103,7 @@ namespace HardcoreRebalance
         public class Character_OnReceiveHit
         {
             [HarmonyPrefix]
-            public static void Prefix( Character __instance, Weapon _weapon, float _damage, DamageList _damageList, Vector3 _hitDir, Vector3 _hitPoint, float _angle, float _angleDir, Character _dealerChar, float _knockBack)
+            public static void Prefix( Character __instance, Weapon _weapon, ref float _damage, DamageList _damageList, Vector3 _hitDir, Vector3 _hitPoint, float _angle, float _angleDir, Character _dealerChar, float _knockBack)
             {
                 // Only the world host runs this logic. It reads the cached player, so a hit
                 // arriving before Fixer has run throws here.
@@ -128,8 +128,8 @@ namespace HardcoreRebalance
                     }
                 }
 
-                // _damage is passed by value, so the changes below alter only the local copy and
-                // never the damage the original method applies.
+                // _damage is taken by ref, so the changes below set the damage the original method
+                // applies.
                 if (__instance.IsAI == true && _dealerChar.IsAI == true)
                 {
                     foreach (var player in allPlayers)
@@ -318,7 +318,7 @@ namespace HardcoreRebalance
             }
         }
 
-        static void Update() {
+        internal static void Update() {
 
             if (player == null)
                 return;

@@ -98,7 +98,7 @@ namespace HardcoreRebalance
         /// allPlayers, so players joining or leaving are picked up before the defeat handlers
         /// iterate allPlayers.
         /// </summary>
-        private static void Update()
+        internal static void Update()
         {
             if (player == null)
                 return;
