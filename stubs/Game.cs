@@ -502,12 +502,12 @@ public class InteractionTriggerBase
 
 public class DefeatScenariosManager
 {
-    /// <summary>What the last defeat led to: "Defeat" or "Permadeath".</summary>
+    /// <summary>What the last defeat led to: "Defeat" or, in a hardcore lobby, "Permadeath".</summary>
     public string Outcome;
 
     public void OnAllPlayersDefeated()
     {
-        if (CharacterManager.Instance.GetFirstLocalCharacter().HardcoreMode)
+        if (Global.Lobby.PlayersInLobby.Exists(player => player.ControlledCharacter.HardcoreMode))
             DefeatHardcoreDeath();
         else
             StartDefeat();
