@@ -58,7 +58,7 @@ static class World
 
     public static void Run(float seconds)
     {
-        for (int frame = 0; frame < seconds * 10; frame++)
+        for (int frame = 0; frame < (int)(seconds * 10f + 0.5f); frame++)
             Time.RunFrame(0.1f);
     }
 
