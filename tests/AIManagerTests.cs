@@ -187,12 +187,16 @@ public class AIManagerTests
         Character friend = World.Join(World.Spawn("Friend", 200f));
         Character victim = World.Spawn("Victim", 220f, true);
         Character dealer = World.Spawn("Dealer", 225f, true);
+        Character hostile = World.Spawn("Hostile", 210f, true);
+        hostile.TargetingSystem.SwitchTarget(new LockingPoint());
         World.Run(0.1f);
         Assert.Contains(friend, DeathManager.allPlayers);
         World.Hit(victim, dealer, 10f, 0f);
         Assert.Equal(98f, victim.Stats.CurrentHealth, 3);
 
-        World.Run(3f);
+        UnityEngine.Random.InitState(1);
+        World.Run(20f);
         Assert.Equal(1, World.Plugin.RunningCoroutines);
+        Assert.Same(friend.LockingPoint, hostile.TargetingSystem.LockingPoint);
     }
 }
