@@ -296,7 +296,7 @@ namespace HardcoreRebalance
                 // reload; EnemyHealer is one-shot and is not tracked.
                 if (pullCO != null)
                     HardcoreRebalanceBase.Instance.StopCoroutine(pullCO);
-                pullCO = (HardcoreRebalanceBase.Instance.StartCoroutine(EnemyPull()));
+                pullCO = HardcoreRebalanceBase.Instance.StartCoroutine(EnemyPull());
                 HardcoreRebalanceBase.Instance.StartCoroutine(EnemyHealer());
             }
         }
@@ -382,18 +382,12 @@ namespace HardcoreRebalance
             if (isMana)
             {
                 _amount *= 2.5f;
-            } else
-            {
-                _amount *= 1;
             }
 
             if (_amount >= maxP)
                 _amount = maxP;
 
-            float num = Mathf.Clamp(player.m_stability - _amount, 0f, 100f);
-            player.m_stability = num;
-
-            float stab = player.Stability;
+            player.m_stability = Mathf.Clamp(player.m_stability - _amount, 0f, 100f);
         }
     }
 }

@@ -1,10 +1,8 @@
-using HardcoreRebalance;
 using HarmonyLib;
 using SideLoader;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Vector3 = UnityEngine.Vector3;
 
 namespace HardcoreRebalance
 {
@@ -239,7 +237,6 @@ namespace HardcoreRebalance
                 {
                     return;
                 }
-                ItemContainer.SpecialContainerTypes specialType = __instance.SpecialType;
             }
         }
 
@@ -283,8 +280,7 @@ namespace HardcoreRebalance
                 // lets the normal use logic run afterwards.
                 if (__instance.ItemID == -2052)
                 {
-                    int i = 10;
-                    _character.StatusEffectMngr.ReduceStatusLevel(HardcoreEffects.Mortality.ToString(), i);
+                    _character.StatusEffectMngr.ReduceStatusLevel(HardcoreEffects.Mortality.ToString(), 10);
                     _character.Inventory.RemoveItem(-2052, 1);
                     _character.SpellCastAnim(Character.SpellCastType.DropCorpse, Character.SpellCastModifier.NONE, 0);
                 }
@@ -312,7 +308,7 @@ namespace HardcoreRebalance
                     // The single exception to the sleep-kit ban in towns is within 30 units of a
                     // fixed point in the Levant scene; every other sleep kit in a town or city is
                     // refused.
-                    if ((float) Vector3.Distance(levantSlums, _usingCharacter.transform.position) < 30f && (string) SceneManagerHelper.ActiveSceneName == "Levant")
+                    if (Vector3.Distance(levantSlums, _usingCharacter.transform.position) < 30f && SceneManagerHelper.ActiveSceneName == "Levant")
                         return true;
                     
                     _usingCharacter.CharacterUI.ShowInfoNotification("Vagrancy is not allowed");
@@ -418,7 +414,7 @@ namespace HardcoreRebalance
                 UnityEngine.Transform transform = __instance.transform.Find("ReviveInteraction");
                 if (transform != null)
                 {
-                    ((InteractionBase)transform.GetComponent<InteractionRevive>()).HoldActivationTime = DeathManager.reviveTimer;
+                    transform.GetComponent<InteractionRevive>().HoldActivationTime = DeathManager.reviveTimer;
                 }
             }
         }
@@ -440,7 +436,7 @@ namespace HardcoreRebalance
                 if (PhotonNetwork.isNonMasterClientInRoom || !_character)
                     return true;
 
-                if ((bool) (__instance.CurrentTriggerManager as InteractionActivator))
+                if (__instance.CurrentTriggerManager as InteractionActivator)
                 {
                     InteractionActivator interactionActivator = __instance.CurrentTriggerManager as InteractionActivator;
                     if (interactionActivator.BasicInteraction != null)
@@ -619,7 +615,7 @@ namespace HardcoreRebalance
                         // Applies a hit of 1000 to 2999 to the inventory, on top of the equipment
                         // damage set in DefeatDamageEquipment_Activate.
                         int num3 = UnityEngine.Random.Range(1000, 3000);
-                        c.Inventory.OnCharacterReceivedHit((float)num3, false);
+                        c.Inventory.OnCharacterReceivedHit(num3, false);
                     }
                 }
             }

@@ -218,7 +218,7 @@ namespace HardcoreRebalance
                 // Learning item -2051 lowers Mortality by 4 levels, or by 2 for hardcore
                 // characters, and then the item is destroyed and dropped from skill knowledge so
                 // it can't be learned again.
-                if (!(character == null) && character.IsLocalPlayer && _item.ItemID == -2051)
+                if (character != null && character.IsLocalPlayer && _item.ItemID == -2051)
                 {
                     int num = 4;
                     if (character.HardcoreMode)
@@ -249,8 +249,7 @@ namespace HardcoreRebalance
                 // Item -2052 lowers Mortality by 10, takes one item from the inventory and plays a
                 // ring cast. Returning true still lets the original Use run.
                 if (__instance.ItemID == -2052) {
-                    int num = 10;
-                    _character.StatusEffectMngr.ReduceStatusLevel(HardcoreEffects.Mortality.ToString(), num);
+                    _character.StatusEffectMngr.ReduceStatusLevel(HardcoreEffects.Mortality.ToString(), 10);
 
                     _character.Inventory.RemoveItem(-2052, 1);
                     _character.SpellCastAnim(Character.SpellCastType.Ring, Character.SpellCastModifier.Immobilized, 0);

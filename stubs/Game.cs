@@ -59,7 +59,6 @@ public class Character : MonoBehaviour
     public LockingPoint LockingPoint = new LockingPoint();
     public SpellCastType? LastSpellCast;
 
-    public float Stability => m_stability;
     public Vector3 CenterPosition => transform.position;
     public bool Alive => Stats.CurrentHealth > 0f;
     public bool IsDead => !Alive;
