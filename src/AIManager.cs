@@ -336,7 +336,7 @@ namespace HardcoreRebalance
 
         static Coroutine pullCO;
 
-        private const float maxP = 30;
+        private const float maxStabilityDrain = 30;
 
         /// <summary>
         /// Runs as long as a player is cached. Every enemy near each player waits a random 0.1 to
@@ -354,9 +354,9 @@ namespace HardcoreRebalance
                         CharacterManager.Instance.FindCharactersInRange(_player.CenterPosition, botDmgRange, ref list);
                         
                         foreach(var enemy in list) {                        
-                            var throwAmount = UnityEngine.Random.Range(0.1f, pullEnemiesTimer);
+                            var pullDelay = UnityEngine.Random.Range(0.1f, pullEnemiesTimer);
                             
-                            yield return new WaitForSeconds(throwAmount);
+                            yield return new WaitForSeconds(pullDelay);
 
                             if (enemy.TargetingSystem?.LockingPoint != null
                                 && enemy.IsAlly(_player) == false
@@ -374,7 +374,7 @@ namespace HardcoreRebalance
         }
 
         /// <summary>
-        /// Mana costs count 2.5 times. Any single drain is capped at maxP and stability is held
+        /// Mana costs count 2.5 times. Any single drain is capped at maxStabilityDrain and stability is held
         /// within 0 to 100. For example, 20 mana gives 50, capped to 30.
         /// </summary>
         private static void drainStability(Character player, float _amount, bool isMana = false) {
@@ -384,8 +384,8 @@ namespace HardcoreRebalance
                 _amount *= 2.5f;
             }
 
-            if (_amount >= maxP)
-                _amount = maxP;
+            if (_amount >= maxStabilityDrain)
+                _amount = maxStabilityDrain;
 
             player.m_stability = Mathf.Clamp(player.m_stability - _amount, 0f, 100f);
         }

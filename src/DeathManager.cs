@@ -74,11 +74,11 @@ namespace HardcoreRebalance
                     // Any Blessings skill the character has learned is destroyed and unlearned
                     // once mortality is applied, and the notification is shown at most once
                     // however many were removed.
-                    foreach (Blessings f in Enum.GetValues(typeof(Blessings)))
+                    foreach (Blessings blessingId in Enum.GetValues(typeof(Blessings)))
                     {
-                        if (c.Inventory.SkillKnowledge.IsItemLearned((int)f))
+                        if (c.Inventory.SkillKnowledge.IsItemLearned((int)blessingId))
                         {
-                            Item blessing = c.Inventory.SkillKnowledge.GetItemFromItemID((int)f);
+                            Item blessing = c.Inventory.SkillKnowledge.GetItemFromItemID((int)blessingId);
                             ItemManager.Instance.DestroyItem(blessing);
                             c.Inventory.SkillKnowledge.RemoveItem(blessing);
                             notification = true;
@@ -253,10 +253,10 @@ namespace HardcoreRebalance
                 // learned again.
                 if (character != null && character.IsLocalPlayer && _item.ItemID == -2051)
                 {
-                    int i = 4;
+                    int mortalityReduction = 4;
                     if (character.HardcoreMode)
-                        i = 2;
-                    character.StatusEffectMngr.ReduceStatusLevel(HardcoreEffects.Mortality.ToString(), i);
+                        mortalityReduction = 2;
+                    character.StatusEffectMngr.ReduceStatusLevel(HardcoreEffects.Mortality.ToString(), mortalityReduction);
                     ItemManager.Instance.DestroyItem(_item.UID);
                     character.Inventory.SkillKnowledge.RemoveItem(_item);
                 }
@@ -585,27 +585,27 @@ namespace HardcoreRebalance
                     Item itemPrefab = ResourcesPrefabManager.Instance.GetItemPrefab(-2057);
                     foreach (Character c in DeathManager.allPlayers)
                     {
-                        int num = 0;
-                        // Range with int bounds excludes the upper bound, so num2 is 1 to 10.
+                        int mortalityItems = 0;
+                        // Range with int bounds excludes the upper bound, so roll is 1 to 10.
                         // Hardcore: 1-4 gives 1 item (40%), 5-9 gives 2 (50%), 10 gives 3 (10%).
                         // Otherwise: 1-7 gives 1 (70%), 8-9 gives 2 (20%), 10 gives 3 (10%).
-                        int num2 = UnityEngine.Random.Range(1, 11);
+                        int roll = UnityEngine.Random.Range(1, 11);
                         if (c.HardcoreMode)
                         {
-                            if (num2 <= 4)
-                                num = 1;
-                            else if (num2 > 9)
-                                num = 3;
+                            if (roll <= 4)
+                                mortalityItems = 1;
+                            else if (roll > 9)
+                                mortalityItems = 3;
                             else
-                                num = 2;
+                                mortalityItems = 2;
                         }
-                        else if (num2 <= 7)
-                            num = 1;
-                        else if (num2 > 9)
-                            num = 3;
+                        else if (roll <= 7)
+                            mortalityItems = 1;
+                        else if (roll > 9)
+                            mortalityItems = 3;
                         else
-                            num = 2;
-                        c.Inventory.GenerateItem(itemPrefab, num, false);
+                            mortalityItems = 2;
+                        c.Inventory.GenerateItem(itemPrefab, mortalityItems, false);
                         // Moves every mortality item into the pouch so it stays with the
                         // character; Fixer converts them into Mortality stacks on the next load.
                         foreach (Item item in c.Inventory.GetOwnedItems(-2057))
@@ -614,8 +614,8 @@ namespace HardcoreRebalance
                         }
                         // Applies a hit of 1000 to 2999 to the inventory, on top of the equipment
                         // damage set in DefeatDamageEquipment_Activate.
-                        int num3 = UnityEngine.Random.Range(1000, 3000);
-                        c.Inventory.OnCharacterReceivedHit(num3, false);
+                        int inventoryDamage = UnityEngine.Random.Range(1000, 3000);
+                        c.Inventory.OnCharacterReceivedHit(inventoryDamage, false);
                     }
                 }
             }
@@ -631,18 +631,18 @@ namespace HardcoreRebalance
                 // below covers every player in allPlayers.
                 if (DeathManager.player.HardcoreMode)
                 {
-                    bool flag = true;
-                    // The flag stays true only while no player has reached Mortality level 5; one
+                    bool preventPermadeath = true;
+                    // preventPermadeath stays true only while no player has reached Mortality level 5; one
                     // player at 5 or more is enough to let the permanent hardcore death proceed.
                     foreach (Character character in DeathManager.allPlayers)
                     {
-                        if (flag && character.StatusEffectMngr.GetStatusLevel(HardcoreEffects.Mortality.ToString()) >= 5)
+                        if (preventPermadeath && character.StatusEffectMngr.GetStatusLevel(HardcoreEffects.Mortality.ToString()) >= 5)
                         {
-                            flag = false;
+                            preventPermadeath = false;
                         }
                     }
                     UnityEngine.Debug.Log("STOP DEATH CHECK ---------------------");
-                    if (flag)
+                    if (preventPermadeath)
                     {
                         UnityEngine.Debug.Log("STOPING PERMADEATH-----------------------------------------");
                         // Below the threshold the ordinary defeat sequence runs instead, and

@@ -220,12 +220,12 @@ namespace HardcoreRebalance
                 // it can't be learned again.
                 if (character != null && character.IsLocalPlayer && _item.ItemID == -2051)
                 {
-                    int num = 4;
+                    int mortalityReduction = 4;
                     if (character.HardcoreMode)
                     {
-                        num = 2;
+                        mortalityReduction = 2;
                     }
-                    character.StatusEffectMngr.ReduceStatusLevel(HardcoreEffects.Mortality.ToString(), num);
+                    character.StatusEffectMngr.ReduceStatusLevel(HardcoreEffects.Mortality.ToString(), mortalityReduction);
 
                     ItemManager.Instance.DestroyItem(_item.UID);
                     character.Inventory.SkillKnowledge.RemoveItem(_item);
@@ -336,8 +336,8 @@ namespace HardcoreRebalance
                 if (__instance.ItemID != 5600010 || __instance.OwnerCharacter.IsLocalPlayer == false) {
                     return;
                 }
-                int num = UnityEngine.Random.Range(1, 101);
-                if (num <= HardcoreBalance.flintBreakChance) {
+                int roll = UnityEngine.Random.Range(1, 101);
+                if (roll <= HardcoreBalance.flintBreakChance) {
                     __instance.RemoveQuantity(1);
                     __instance.m_ownerCharacter.CharacterUI.ShowInfoNotification("Flint and Steel broke on use.");
                 }
