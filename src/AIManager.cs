@@ -206,7 +206,7 @@ namespace HardcoreRebalance
         }
 
         [HarmonyPatch(typeof(CharacterStats), "UseMana")]
-        public class Character_UseMana
+        public class CharacterStats_UseMana
         {
             [HarmonyPostfix]
             public static void Postfix(CharacterStats __instance, Tag[] _tags, ref float _amount, ref Character ___m_character)

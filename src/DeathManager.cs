@@ -404,7 +404,7 @@ namespace HardcoreRebalance
         public class Character_UpdateReviveInteraction
         {
             [HarmonyPostfix]
-            public static void Prefix(Character __instance)
+            public static void Postfix(Character __instance)
             {
                 if (__instance == null)
                     return;
@@ -514,7 +514,7 @@ namespace HardcoreRebalance
         }
 
         [HarmonyPatch(typeof(CharacterEquipment), "RepairEquipment")]
-        public class CharacterEquipmen_RepairEquipment
+        public class CharacterEquipment_RepairEquipment
         {
             [HarmonyPrefix]
             public static void Prefix(CharacterEquipment __instance, bool _forceRepair, ref EquipmentSlot[] ___m_equipmentSlots)
@@ -539,7 +539,7 @@ namespace HardcoreRebalance
         }
         
         [HarmonyPatch(typeof(CharacterEquipment), "RepairEquipmentAfterRest")]
-        public class CharacterEquipmen_RepairEquipmentAfterRest
+        public class CharacterEquipment_RepairEquipmentAfterRest
         {
             [HarmonyPrefix]
             public static void Prefix(CharacterEquipment __instance, ref EquipmentSlot[] ___m_equipmentSlots)

@@ -349,11 +349,11 @@ namespace HardcoreRebalance
         public class Character_UpdateReviveInteraction
         {
             /// <summary>
-            /// Marked as a postfix despite its name, so the hold time set here applies from the
-            /// next revive interaction update on.
+            /// Runs as a postfix, so the hold time set here applies from the next revive
+            /// interaction update on.
             /// </summary>
             [HarmonyPostfix]
-            public static void Prefix(Character __instance)
+            public static void Postfix(Character __instance)
             {
                 if (__instance == null) {
                     return;
@@ -415,7 +415,7 @@ namespace HardcoreRebalance
         #region Repair on rest
 
         [HarmonyPatch(typeof(CharacterEquipment), nameof(CharacterEquipment.RepairEquipment))]
-        public class CharacterEquipmen_RepairEquipment
+        public class CharacterEquipment_RepairEquipment
         {
             /// <summary>
             /// Marks every equipped item for rest repair first; the RepairEquipmentAfterRest prefix
@@ -437,7 +437,7 @@ namespace HardcoreRebalance
 
 
         [HarmonyPatch(typeof(CharacterEquipment), nameof(CharacterEquipment.RepairEquipmentAfterRest))]
-        public class CharacterEquipmen_RepairEquipmentAfterRest
+        public class CharacterEquipment_RepairEquipmentAfterRest
         {
             [HarmonyPrefix]
             public static void Prefix(CharacterEquipment __instance, ref EquipmentSlot[] ___m_equipmentSlots)
